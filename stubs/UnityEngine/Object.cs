@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         /// <summary>Copies original's whole GameObject tree; references inside the tree point at the copies.</summary>
@@ -137,10 +135,7 @@ namespace UnityEngine
             Attach(new Transform());
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -286,8 +281,6 @@ namespace UnityEngine
             * Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(localRotation), Vector3.one)
             * Matrix4x4.TRS(-localPosition, Quaternion.identity, Vector3.one)
             * (parent == null ? Matrix4x4.identity : parent.worldToLocalMatrix);
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
