@@ -144,11 +144,8 @@ namespace NH_JesterSword02
                     new RequirementConfig("Wood", 2, 1, true),
                     new RequirementConfig("LeatherScraps", 4, 2, true),
                 };
-                // This is the same object as cfg, not a copy, so setting Icons here also changes
-                // cfg.
-                ItemConfig cfgForClone = cfg;
-                if (iconSprite) cfgForClone.Icons = new Sprite[] { iconSprite };
-                item = new CustomItem(ItemName, BaseItem, cfgForClone);
+                if (iconSprite) cfg.Icons = new Sprite[] { iconSprite };
+                item = new CustomItem(ItemName, BaseItem, cfg);
                 if (!item.ItemPrefab || !item.ItemDrop)
                 {
                     throw new InvalidOperationException("failed to clone " + BaseItem);
