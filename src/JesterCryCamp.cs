@@ -197,9 +197,8 @@ namespace NH_JesterSword02
                 log.LogError("NHJS2: could not clone " + ChestBase);
                 return null;
             }
-            // This local shadows the container field, which is the location container.
-            Container container = chest.GetComponent<Container>();
-            if (!container)
+            Container chestContainer = chest.GetComponent<Container>();
+            if (!chestContainer)
             {
                 log.LogError("NHJS2: " + ChestBase + " has no Container");
                 return null;
@@ -210,7 +209,7 @@ namespace NH_JesterSword02
             if (amber) drops.Add(new DropTable.DropData { m_item = amber, m_stackMin = 1, m_stackMax = 3, m_weight = 1f, m_dontScale = true });
             // Min, max and one-of-each all equal the number of entries, and chance is 1, so every
             // entry (sword, and coins and amber when found) is always in the chest.
-            container.m_defaultItems = new DropTable { m_drops = drops, m_dropMin = drops.Count, m_dropMax = drops.Count, m_dropChance = 1f, m_oneOfEach = true };
+            chestContainer.m_defaultItems = new DropTable { m_drops = drops, m_dropMin = drops.Count, m_dropMax = drops.Count, m_dropChance = 1f, m_oneOfEach = true };
 
             PrefabManager.Instance.AddPrefab(new CustomPrefab(chest, false));
             log.LogInfo("NHJS2: chest prefab " + ChestName + " (clone of " + ChestBase + ") drops: " +
