@@ -313,7 +313,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < frames; i++)
             {
-                Time.deltaTime = deltaTime;
                 Time.time += deltaTime;
                 foreach (Component c in Object.Live.OfType<Component>().ToArray())
                     if (c && c.enabledCalled) c.Call("Update");
